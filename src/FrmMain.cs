@@ -740,8 +740,8 @@ namespace RFLauncher
         /// Each server has its own update root; both end in a slash because file names are appended
         /// straight onto them.
         /// </summary>
-        private const string UpdateRootFrontier = "https://www.gamesite.example/clientupdates/Update/";
-        private const string UpdateRootCrimson = "https://www.gamesite.example/clientupdates2/Update/";
+        private static readonly string UpdateRootFrontier = Properties.Settings.Default.GameSiteUrl + "clientupdates/Update/";
+        private static readonly string UpdateRootCrimson = Properties.Settings.Default.GameSiteUrl + "clientupdates2/Update/";
 
         /// <summary>
         /// CheckState true (Frontier) maps to the first root, false (Crimson) to the second.
@@ -1102,7 +1102,7 @@ namespace RFLauncher
             int seq = ++_pingSeq;
             // The checkbox picks the direct or relay host and CheckState picks the port of the
             // selected server; both are read on the UI thread before the probe thread starts.
-            string host = chkAsiaRoute.Checked ? "203.0.113.20" : "203.0.113.10";
+            string host = chkAsiaRoute.Checked ? Properties.Settings.Default.AsiaRouteHost : Properties.Settings.Default.DirectRouteHost;
             int port = CheckState ? 10001 : 10002;
             PingLabel.Text = "Ping ...";
             new Thread(delegate()
@@ -1400,7 +1400,7 @@ namespace RFLauncher
             if (WebSiteButton.Text == "WebSite")
             {
                 WebSiteButton.Text = "Launcher";
-                LoadPage("https://www.gamesite.example/dashboard");
+                LoadPage(Properties.Settings.Default.GameSiteUrl + "dashboard");
             }
             else
             {
@@ -2271,7 +2271,7 @@ namespace RFLauncher
         }
 
         // Verify downloads the full client's file list, repairs whatever differs, then marks the folder as a known-good install.
-        const string FullClientUrl = "https://www.gamesite.example/clientupdates/fullclient/";
+        static readonly string FullClientUrl = Properties.Settings.Default.GameSiteUrl + "clientupdates/fullclient/";
         /// <summary>
         /// True from StartVerify until VerifyFinished; DownloadsFinished and OnUpdateQueueDrained
         /// use it to tell a verify batch from a patch batch.
@@ -2662,7 +2662,7 @@ namespace RFLauncher
         // News page, shown in a WebView2 control.
 
         // version.txt holds the launcher's current version
-        private static string remoteVersionURL = "https://www.gamesite.example/clientupdates/version.txt";
+        private static string remoteVersionURL = Properties.Settings.Default.GameSiteUrl + "clientupdates/version.txt";
 
         // The download link is Microsoft's permanent WebView2 Evergreen-link.
         const string RuntimeDownloadUrl = "https://go.microsoft.com/fwlink/p/?LinkId=2124703";
@@ -2705,7 +2705,7 @@ namespace RFLauncher
         {
             // Any name other than "Crimson", an empty one included, maps to the Frontier page.
             string serverKey = (server == "Crimson") ? "crimson" : "frontier";
-            return "https://www.gamesite.example/launcher.php?timevalue=30&timeunit=days&s=" + serverKey;
+            return Properties.Settings.Default.GameSiteUrl + "launcher.php?timevalue=30&timeunit=days&s=" + serverKey;
         }
 
         // Builds the WebView2 control in its own JIT frame, so a missing WebView2 assembly surfaces as an exception StartNewsPage can catch.

@@ -13,7 +13,7 @@ namespace RFLauncher {
     /// needs the 64-bit loader when the launcher is running as 64-bit.
     /// </summary>
     internal static class WebView2Bootstrap {
-        private const string BaseUrl = "https://updates.example/clientupdates/Update/";
+        private static readonly string BaseUrl = Properties.Settings.Default.ComponentsBaseUrl;
 
         private static string[] Required() {
             string nativeDll = Environment.Is64BitProcess
