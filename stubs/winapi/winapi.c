@@ -1,14 +1,25 @@
 /*
  * Stand-in for the parts of Windows' kernel32 and user32 that RFLauncher calls, so the program can
  * run under Mono on Linux. RFLauncher.exe.config maps those DLL names here with <dllmap>.
- * Build: gcc -shared -fPIC -o libwinapi.so winapi.c
+ * Build: gcc -shared -fPIC -o libwinapi.so winapi.c -ldl
  *
  * - GetPrivateProfileString / WritePrivateProfileString: INI files read and written for real.
  * - MoveFileEx: a rename; a move at the next reboot cannot be scheduled and fails.
  * - OpenProcess / QueryFullProcessImageName / CloseHandle: a process's image path from /proc.
  * - ReleaseCapture / SendMessage: moving the window is the window manager's job; they do nothing.
+ *
+ * Loaded with LD_PRELOAD, it also stands in for the Windows file system's separator: the C library
+ * file calls that Mono makes get each '\' of their paths as '/', and a file created with such a
+ * path gets its missing folders made first (on Windows the program made them itself, but under
+ * Mono Path.GetDirectoryName does not split at '\', so its Directory.CreateDirectory misses them).
  */
+#define _GNU_SOURCE
 #include <ctype.h>
+#include <dirent.h>
+#include <dlfcn.h>
+#include <fcntl.h>
+#include <limits.h>
+#include <stdarg.h>
 #include <errno.h>
 #include <signal.h>
 #include <stdint.h>
@@ -17,6 +28,10 @@
 #include <string.h>
 #include <strings.h>
 #include <sys/stat.h>
+#include <sys/statfs.h>
+#include <sys/statvfs.h>
+#include <sys/time.h>
+#include <utime.h>
 #include <unistd.h>
 
 #define MOVEFILE_REPLACE_EXISTING 0x1
@@ -250,4 +265,87 @@ int ReleaseCapture(void)
 intptr_t SendMessage(intptr_t hwnd, unsigned msg, int wparam, int lparam)
 {
     return 0;
+}
+
+/* ---- the path separator, for LD_PRELOAD ---- */
+
+/* path itself when it holds no '\', else a copy in buf with every '\' as '/'. */
+static const char *fix(const char *path, char *buf)
+{
+    if (!path || !strchr(path, '\\') || strlen(path) >= PATH_MAX) return path;
+    char *o = buf;
+    for (const char *c = path; *c; c++) *o++ = *c == '\\' ? '/' : *c;
+    *o = 0;
+    return buf;
+}
+
+/* Makes the folders above a path that fix() rewrote, as Windows code made them before. */
+static void make_parents(const char *fixed, const char *buf)
+{
+    if (fixed != buf) return;
+    char dir[PATH_MAX];
+    strcpy(dir, buf);
+    for (char *slash = strchr(dir + 1, '/'); slash; slash = strchr(slash + 1, '/')) {
+        *slash = 0;
+        mkdir(dir, 0777);
+        *slash = '/';
+    }
+}
+
+#define REAL(name) \
+    static __typeof__(&name) real; \
+    if (!real) real = (__typeof__(&name))dlsym(RTLD_NEXT, #name)
+
+#define PATH_CALL(ret, name, params, ...) \
+    ret name params \
+    { \
+        REAL(name); \
+        char buf[PATH_MAX]; \
+        path = fix(path, buf); \
+        return real(__VA_ARGS__); \
+    }
+
+PATH_CALL(int, stat, (const char *path, struct stat *st), path, st)
+PATH_CALL(int, lstat, (const char *path, struct stat *st), path, st)
+PATH_CALL(int, access, (const char *path, int mode), path, mode)
+PATH_CALL(int, chmod, (const char *path, mode_t mode), path, mode)
+PATH_CALL(int, mkdir, (const char *path, mode_t mode), path, mode)
+PATH_CALL(int, rmdir, (const char *path), path)
+PATH_CALL(int, unlink, (const char *path), path)
+PATH_CALL(int, remove, (const char *path), path)
+PATH_CALL(int, chdir, (const char *path), path)
+PATH_CALL(DIR *, opendir, (const char *path), path)
+PATH_CALL(int, utime, (const char *path, const struct utimbuf *times), path, times)
+PATH_CALL(int, utimes, (const char *path, const struct timeval times[2]), path, times)
+PATH_CALL(char *, realpath, (const char *path, char *resolved), path, resolved)
+PATH_CALL(ssize_t, readlink, (const char *path, char *out, size_t size), path, out, size)
+PATH_CALL(int, statfs, (const char *path, struct statfs *st), path, st)
+PATH_CALL(int, statvfs, (const char *path, struct statvfs *st), path, st)
+PATH_CALL(FILE *, fopen, (const char *path, const char *mode), path, mode)
+
+#define TWO_PATH_CALL(name) \
+    int name(const char *from, const char *to) \
+    { \
+        REAL(name); \
+        char a[PATH_MAX], b[PATH_MAX]; \
+        const char *target = fix(to, b); \
+        make_parents(target, b); \
+        return real(fix(from, a), target); \
+    }
+
+TWO_PATH_CALL(rename)
+TWO_PATH_CALL(link)
+TWO_PATH_CALL(symlink)
+
+int open(const char *path, int flags, ...)
+{
+    REAL(open);
+    va_list ap;
+    va_start(ap, flags);
+    mode_t mode = (flags & O_CREAT) ? va_arg(ap, mode_t) : 0;
+    va_end(ap);
+    char buf[PATH_MAX];
+    const char *p = fix(path, buf);
+    if (flags & O_CREAT) make_parents(p, buf);
+    return real(p, flags, mode);
 }
