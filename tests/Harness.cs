@@ -61,13 +61,13 @@ namespace RFLauncher.Tests
         public static T Do<T>(Func<T> f) { return (T)_invoker.Invoke(f); }
         public static void Do(Action a) { _invoker.Invoke(a); }
 
-        public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
+        public static void WaitFor(Func<bool> condition, string what, int seconds = 60, Func<string> detail = null)
         {
             Stopwatch sw = Stopwatch.StartNew();
             while (!Do(condition))
             {
                 if (sw.Elapsed.TotalSeconds > seconds)
-                    throw new TimeoutException("Waited for " + what + "; messages: " + string.Join(" | ", Messages));
+                    throw new TimeoutException("Waited for " + what + (detail == null ? "" : " " + detail()) + "; messages: " + string.Join(" | ", Messages));
                 Thread.Sleep(100);
             }
         }
@@ -129,12 +129,22 @@ namespace RFLauncher.Tests
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { _server.Kill(); } catch { } };
             Root = "http://127.0.0.1:" + port + "/";
             while (!File.Exists(ServerLog) || !File.ReadAllText(ServerLog).Contains("serving")) Thread.Sleep(50);
+        }
 
-            // Every address the launcher uses comes from these settings.
+        /// <summary>Points every address the launcher uses at the stand-in (a reset or reload undoes it).</summary>
+        static void PointSettings()
+        {
             Settings.Default["GameSiteUrl"] = Root;
             Settings.Default["ComponentsBaseUrl"] = Root + "clientupdates/Update/";
             Settings.Default["AsiaRouteHost"] = "127.0.0.1";
             Settings.Default["DirectRouteHost"] = "127.0.0.1";
+        }
+
+        /// <summary>Reads the saved settings back, as the next start would.</summary>
+        public static void Reload()
+        {
+            Settings.Default.Reload();
+            PointSettings();
         }
 
         static string Q(string s) { return "'" + s.Replace("'", "'\\''") + "'"; }
@@ -165,11 +175,11 @@ namespace RFLauncher.Tests
             foreach (string f in GameFiles) File.Delete(Path.Combine(Game, f));
             foreach (string d in GameFolders) if (Directory.Exists(Path.Combine(Game, d))) Directory.Delete(Path.Combine(Game, d), true);
             Settings.Default.Reset();
+            PointSettings();
             Settings.Default.FirstStart = false;
             Ui.Start();
             lock (Ui.Messages) Ui.Messages.Clear();
             Ui.Answer = "Yes";
-            FrmMain.CheckState = false;
         }
 
         /// <summary>The request paths the stand-in has answered so far.</summary>
@@ -177,7 +187,7 @@ namespace RFLauncher.Tests
         {
             using (var s = new FileStream(ServerLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var r = new StreamReader(s))
-                return r.ReadToEnd().Split('\n').Where(l => l.Contains("\"GET ")).Select(l => l.Split('"')[1].Split(' ')[1]).ToList();
+                return r.ReadToEnd().Split('\n').Where(l => l.Contains("\"GET ")).Select(l => l.Split('"')[1].Split(' ')[1].Replace("//", "/")).ToList();
         }
 
         /// <summary>Files.txt of a served list as (path, md5) pairs.</summary>
