@@ -178,12 +178,20 @@ namespace RFLauncher.Tests
             PointSettings();
             Settings.Default.FirstStart = false;
             Ui.Start();
+            _mark = AllRequests().Count;
             lock (Ui.Messages) Ui.Messages.Clear();
             Ui.Answer = "Yes";
         }
 
-        /// <summary>The request paths the stand-in has answered so far.</summary>
+        static int _mark;
+
+        /// <summary>The request paths the stand-in has answered since the last Reset.</summary>
         public static List<string> Requests()
+        {
+            return AllRequests().Skip(_mark).ToList();
+        }
+
+        static List<string> AllRequests()
         {
             using (var s = new FileStream(ServerLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var r = new StreamReader(s))
@@ -240,6 +248,13 @@ namespace RFLauncher.Tests
         public void WaitStatus(string text, int seconds = 60)
         {
             Ui.WaitFor(() => Control<Label>("StatusLabel2").Text == text && Control<Button>("serverbutton1").Enabled, "status '" + text + "'", seconds);
+        }
+
+        /// <summary>Waits until no check, download or verify runs any more.</summary>
+        public void WaitIdle(Func<bool> andThen, string what)
+        {
+            Ui.WaitFor(() => andThen() && !Priv.Get<bool>(Form, "_updateCheckBusy") && !Priv.Get<bool>(Form, "_downloading")
+                && !Priv.Get<bool>(Form, "_verifying") && Control<Button>("serverbutton1").Enabled, what);
         }
 
         public void Dispose()

@@ -216,9 +216,10 @@ namespace RFLauncher.Tests
             Assert.True(Settings.Default.AsiaGate);
             using (var l = new Launcher())
             {
-                l.WaitStatus(NotInstalled);
                 Assert.Equal("Crimson", Ui.Do(() => l.Control<Button>("serverbutton1").Text));
                 Assert.True(Ui.Do(() => Priv.Get<CheckBox>(l.Form, "chkAsiaRoute").Checked));
+                // Restoring Crimson starts its patch check beside the install offer; let both end.
+                l.WaitIdle(() => Ui.Messages.Count(m => m.Contains("does not contain")) == 2, "the startup checks");
             }
         }
 
