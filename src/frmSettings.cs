@@ -62,7 +62,7 @@ namespace RFLauncher
             ForeColor = Theme.Text;
             Font = Theme.Ui;
             Text = "Settings";
-            ClientSize = new Size(780, 40 + 13 * 28 + 50);
+            ClientSize = new Size(840, 40 + 13 * 28 + 50);
             Controls.Add(new Label { Text = "SETTINGS", Font = Theme.Title, ForeColor = Theme.AccentLight, Location = new Point(12, 8), AutoSize = true });
 
             for (int i = 0; i < Keys.Length; i++)
@@ -70,13 +70,13 @@ namespace RFLauncher
                 string[] k = Keys[i];
                 INIFile file;
                 if (!_files.TryGetValue(k[0], out file)) _files[k[0]] = file = new INIFile(k[0]);
-                int x = 12 + (i / 13) * 256, y = 44 + (i % 13) * 28;
-                Controls.Add(new Label { Text = k[2], ForeColor = Theme.TextDim, Location = new Point(x, y + 3), Size = new Size(150, 20) });
+                int x = 12 + (i / 13) * 276, y = 44 + (i % 13) * 28;
+                Controls.Add(new Label { Text = k[2], ForeColor = Theme.TextDim, Location = new Point(x, y + 3), Size = new Size(172, 20) });
                 TextBox box = new TextBox
                 {
                     Name = k[1] + "." + k[2],
                     Text = file.ReadValue(k[1], k[2]),
-                    Location = new Point(x + 152, y),
+                    Location = new Point(x + 174, y),
                     Size = new Size(90, 22),
                     BorderStyle = BorderStyle.FixedSingle,
                     BackColor = Theme.Field,
