@@ -37,14 +37,16 @@
 #define MOVEFILE_REPLACE_EXISTING 0x1
 #define MOVEFILE_DELAY_UNTIL_REBOOT 0x4
 
-/* A Windows path as a Linux one: every '\' becomes '/'. */
-static char *unix_path(const char *p)
+/* A Windows path as a Linux one: path itself when it holds no '\', else a copy in buf with every '\' as '/'. */
+static const char *fix(const char *path, char *buf)
 {
-    char *s = strdup(p ? p : "");
-    for (char *c = s; *c; c++)
-        if (*c == '\\') *c = '/';
-    return s;
+    if (!path || !strchr(path, '\\') || strlen(path) >= PATH_MAX) return path;
+    char *o = buf;
+    for (const char *c = path; *c; c++) *o++ = *c == '\\' ? '/' : *c;
+    *o = 0;
+    return buf;
 }
+
 
 static char *trim(char *s)
 {
@@ -113,9 +115,8 @@ static char *key_value(const char *line, const char *key)
 
 int GetPrivateProfileString(const char *section, const char *key, const char *def, char *ret, int size, const char *file)
 {
-    char *path = unix_path(file), **lines, *found = NULL;
-    int n = read_lines(path, &lines), in = 0, header;
-    free(path);
+    char buf[PATH_MAX], **lines, *found = NULL;
+    int n = read_lines(fix(file, buf), &lines), in = 0, header;
     for (int i = 0; i < n && !found; i++) {
         int match = section_is(lines[i], section, &header);
         if (header) in = match;
@@ -135,7 +136,8 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
 
 int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *file)
 {
-    char *path = unix_path(file), **lines;
+    char buf[PATH_MAX], **lines;
+    const char *path = fix(file, buf);
     int n = read_lines(path, &lines), in = 0, header, sec = -1, last = -1, at = -1;
     if (n < 0) { n = 0; lines = NULL; }
     for (int i = 0; i < n && at < 0; i++) {
@@ -148,7 +150,6 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
         if (lines[i][0]) last = i;
     }
     FILE *f = fopen(path, "wb");
-    free(path);
     if (!f) { free_lines(lines, n); return 0; }
     for (int i = 0; i < n; i++) {
         if (i == at) fprintf(f, "%s=%s\r\n", key, value);
@@ -204,10 +205,11 @@ static int utf16(const char *s, uint16_t *out, int cap)
 int MoveFileEx(const uint16_t *from, const uint16_t *to, unsigned flags)
 {
     if (flags & MOVEFILE_DELAY_UNTIL_REBOOT) return 0;
-    char *a = utf8(from), *b = utf8(to), *src = unix_path(a), *dst = unix_path(b);
+    char *a = utf8(from), *b = utf8(to), src[PATH_MAX], dst[PATH_MAX];
     struct stat st;
-    int ok = ((flags & MOVEFILE_REPLACE_EXISTING) || stat(dst, &st) != 0) && rename(src, dst) == 0;
-    free(a); free(b); free(src); free(dst);
+    const char *target = fix(b, dst);
+    int ok = ((flags & MOVEFILE_REPLACE_EXISTING) || stat(target, &st) != 0) && rename(fix(a, src), target) == 0;
+    free(a); free(b);
     return ok;
 }
 
@@ -268,16 +270,6 @@ intptr_t SendMessage(intptr_t hwnd, unsigned msg, int wparam, int lparam)
 }
 
 /* ---- the path separator, for LD_PRELOAD ---- */
-
-/* path itself when it holds no '\', else a copy in buf with every '\' as '/'. */
-static const char *fix(const char *path, char *buf)
-{
-    if (!path || !strchr(path, '\\') || strlen(path) >= PATH_MAX) return path;
-    char *o = buf;
-    for (const char *c = path; *c; c++) *o++ = *c == '\\' ? '/' : *c;
-    *o = 0;
-    return buf;
-}
 
 /* Makes the folders above a path that fix() rewrote, as Windows code made them before. */
 static void make_parents(const char *fixed, const char *buf)
