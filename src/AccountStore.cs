@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
 
@@ -17,7 +18,7 @@ namespace RFLauncher
 {
     // Saved logins for the launcher: username, password, server and per-account
     // settings persist to accounts.txt so the login combo remembers previous
-    // accounts. Plain text.
+    // accounts. Plain text, except the password, which Protect encrypts for the Windows user.
     public class AccountStore
     {
         /// <summary>
@@ -148,7 +149,7 @@ namespace RFLauncher
                     a.Username = parts[0].Trim();
                     // The password is not trimmed, unlike username and server, so inner spaces are
                     // kept.
-                    a.Password = parts.Length > 1 ? parts[1] : "";
+                    a.Password = parts.Length > 1 ? Unprotect(parts[1]) : "";
                     a.Server = parts.Length > 2 ? parts[2].Trim() : "";
                     if (parts.Length > 3) ParseSettings(parts[3], a.Settings);
                     // A later row with the same username replaces the earlier one. The last row
@@ -161,8 +162,8 @@ namespace RFLauncher
         }
 
         /// <summary>
-        /// Rewrites the whole file from Accounts. Username, password and server are written as-is,
-        /// and only the settings field is escaped.
+        /// Rewrites the whole file from Accounts. Username and server are written as-is, the
+        /// password is encrypted by Protect, and the settings field is escaped.
         /// </summary>
         public void Save()
         {
@@ -178,7 +179,7 @@ namespace RFLauncher
                     // settings field leaves a trailing '|', which Load parses as an empty fourth
                     // part.
                     sb.Append(a.Username).Append('|')
-                      .Append(a.Password).Append('|')
+                      .Append(Protect(a.Password)).Append('|')
                       .Append(a.Server).Append('|')
                       .Append(FormatSettings(a.Settings)).Append('\n');
                 }
@@ -303,6 +304,24 @@ namespace RFLauncher
                 }
                 catch { }
             }
+        }
+
+        /// <summary>
+        /// Encrypts a password for the current Windows user (DPAPI) as base64, which holds no '|'.
+        /// Unprotect reverses it and returns text that is not such a value, as a password saved
+        /// in plain text by an older launcher, as it is.
+        /// </summary>
+        internal static string Protect(string plain)
+        {
+            if (string.IsNullOrEmpty(plain)) return "";
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(plain), null, DataProtectionScope.CurrentUser));
+        }
+
+        internal static string Unprotect(string stored)
+        {
+            if (string.IsNullOrEmpty(stored)) return "";
+            try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser)); }
+            catch { return stored; }
         }
 
         // Flat-format helpers (tiny hand-rolled codec to avoid pulling in

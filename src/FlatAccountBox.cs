@@ -174,8 +174,11 @@ namespace RFLauncher
                 _edit.SelectionStart = _edit.TextLength;
                 if (SelectedIndexChanged != null) SelectedIndexChanged(this, EventArgs.Empty);
             };
-            // Clicking anywhere outside the popup deactivates it, which closes it.
-            _drop.Deactivate += delegate { CloseDrop(); };
+            // Clicking anywhere outside the popup deactivates it, which closes it. A click on the
+            // arrow zone is left to OnMouseDown, which then toggles the popup shut.
+            _drop.Deactivate += delegate { if (!RectangleToScreen(new Rectangle(Width - ArrowW, 0, ArrowW, Height)).Contains(Cursor.Position)) CloseDrop(); };
+            // The shown popup holds the keyboard focus, so it takes Escape itself.
+            _drop.KeyDown += delegate(object s, KeyEventArgs ke) { if (ke.KeyCode == Keys.Escape) CloseDrop(); };
 
             // Placed directly under the box's bottom-left corner, in screen coordinates.
             Point screen = PointToScreen(new Point(0, Height));

@@ -79,7 +79,8 @@ namespace RFLauncher
         /// </summary>
         Queue<string> _downloadUrls = new Queue<string>();
         /// <summary>
-        /// Each item is "zipPath,targetPath"; StartParallelDownloads splits it on the last comma.
+        /// Each item is "zipPath,targetPath"; StartParallelDownloads splits it on the last comma
+        /// that the game folder follows.
         /// </summary>
         Queue<string> _unzips = new Queue<string>();
         /// <summary>
@@ -348,7 +349,7 @@ namespace RFLauncher
                 // prefer the saved per-account password; fall back to the legacy single one
                 AccountStore.Account acct = _accounts.Find(RFLauncher.Properties.Settings.Default.userName);
                 if (acct != null) txtboxPassword.Text = acct.Password;
-                else txtboxPassword.Text = RFLauncher.Properties.Settings.Default.passUser;
+                else txtboxPassword.Text = AccountStore.Unprotect(RFLauncher.Properties.Settings.Default.passUser);
             }
 
             RememberCheckBox.Checked = RFLauncher.Properties.Settings.Default.CheckBox;
@@ -689,16 +690,13 @@ namespace RFLauncher
             catch (Exception)
             {
                 // Last step: the new file is staged as .new and Windows is asked to move it over
-                // the original at the next reboot. All errors are swallowed, so this method never
-                // throws and callers count the file as replaced.
-                try
-                {
-                    string staged = filepath + ".new";
-                    if (File.Exists(staged)) File.Delete(staged);
-                    entry.ExtractToFile(staged);
-                    MoveFileEx(staged, filepath, MOVEFILE_REPLACE_EXISTING | MOVEFILE_DELAY_UNTIL_REBOOT);
-                }
-                catch { }
+                // the original at the next reboot. An error here is thrown, so callers count the
+                // file as failed.
+                string staged = filepath + ".new";
+                if (File.Exists(staged)) File.Delete(staged);
+                entry.ExtractToFile(staged);
+                if (!MoveFileEx(staged, filepath, MOVEFILE_REPLACE_EXISTING | MOVEFILE_DELAY_UNTIL_REBOOT))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
             }
         }
 
@@ -863,7 +861,7 @@ namespace RFLauncher
                         // StartParallelDownloads depends on when it pairs them.
                         _downloadUrls.Enqueue(baseUrl + en.LocalPath + "\\" + en.LocalZip);
                         // Stored as "zipPath,targetPath" in one string; the target comes after the
-                        // last comma.
+                        // last comma that the game folder follows.
                         _unzips.Enqueue(startupPath + "\\Downloads\\" + en.LocalPath + "\\" + en.LocalZip + "," + startupPath + "\\" + en.LocalFile);
                     }
                 }
@@ -912,7 +910,8 @@ namespace RFLauncher
                 double bytesIn = double.Parse(e.BytesReceived.ToString());
                 double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
                 double percentage = bytesIn / totalBytes * 100;
-                progressBarEx1.Value = (int)percentage;
+                // Without a length the total is -1, so the share is clamped like the binary's.
+                progressBarEx1.Value = Math.Max(0, Math.Min(100, (int)percentage));
         }
 
         // Fill the dropdown from Accounts.dat without firing SelectedIndexChanged
@@ -976,7 +975,7 @@ namespace RFLauncher
             // The saved account also becomes the last-used one, whether or not the remember box is
             // ticked; FrmMain_FormClosed clears it on exit if the box is off.
             Properties.Settings.Default.userName = user;
-            Properties.Settings.Default.passUser = txtboxPassword.Text;
+            Properties.Settings.Default.passUser = AccountStore.Protect(txtboxPassword.Text);
             Properties.Settings.Default.Save();
             MessageBox.Show("Account \"" + user + "\" saved (password, server, and current graphics settings).");
         }
@@ -990,7 +989,7 @@ namespace RFLauncher
             if (RememberCheckBox.Checked)
             {
                 RFLauncher.Properties.Settings.Default.userName = txtboxUsername.Text;
-                RFLauncher.Properties.Settings.Default.passUser = txtboxPassword.Text;
+                RFLauncher.Properties.Settings.Default.passUser = AccountStore.Protect(txtboxPassword.Text);
                 RFLauncher.Properties.Settings.Default.CheckBox = true;
                 RFLauncher.Properties.Settings.Default.Save();
             }
@@ -1014,7 +1013,7 @@ namespace RFLauncher
             if (RememberCheckBox.Checked)
             {
                 RFLauncher.Properties.Settings.Default.userName = txtboxUsername.Text;
-                RFLauncher.Properties.Settings.Default.passUser = txtboxPassword.Text;
+                RFLauncher.Properties.Settings.Default.passUser = AccountStore.Protect(txtboxPassword.Text);
                 RFLauncher.Properties.Settings.Default.CheckBox = true;
             }
             if (!RememberCheckBox.Checked)
@@ -1941,7 +1940,7 @@ namespace RFLauncher
                 string unzip = _unzips.Dequeue();
                 // Example item "C:\Game\Downloads\Data\a.zip,C:\Game\Data\a.dat" splits into zip
                 // path "C:\Game\Downloads\Data\a.zip" and target "C:\Game\Data\a.dat".
-                int c = unzip.LastIndexOf(',');
+                int c = unzip.LastIndexOf("," + Application.StartupPath + "\\", StringComparison.Ordinal);
                 jobs.Add(new DownloadJob { Url = url, ZipPath = unzip.Substring(0, c), Target = unzip.Substring(c + 1) });
             }
 
@@ -2061,8 +2060,8 @@ namespace RFLauncher
                             }
                         }
                     }
-                    // Extraction runs off the pool thread's I/O loop. ReplacePossiblyLockedFile
-                    // never throws, so failures here come from opening the zip or deleting it.
+                    // Extraction runs off the pool thread's I/O loop. Failures here come from opening
+                    // the zip, replacing the file or deleting the zip.
                     await Task.Run(() =>
                     {
                         using (ZipArchive archive = ZipFile.OpenRead(job.ZipPath))

@@ -2,6 +2,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Reflection;
 using System.Windows.Forms;
 using RFLauncher;
 using RFLauncher.Properties;
@@ -83,6 +85,10 @@ namespace RFLauncher.Tests
             {
                 WaitPatchCheck(l, "clientupdates", 0);
                 Assert.Equal(new[] { "/clientupdates/Update/Data/b.dat.zip" }, ZipsSince(0));
+                // A list served without a length: WebClient reports the total as -1.
+                var noLength = (DownloadProgressChangedEventArgs)Activator.CreateInstance(typeof(DownloadProgressChangedEventArgs),
+                    BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { 0, null, 4004L, -1L }, null);
+                Assert.InRange(Ui.Do(() => { Priv.Call(typeof(FrmMain), l.Form, "Patch_DownloadProgressChanged", null, noLength); return l.Control<ProgressBarEx>("progressBarEx1").Value; }), 0, 100);
                 Assert.Equal(Env.List(@"clientupdates\Update")[@"Data\b.dat"], Env.Md5(Env.GamePath(@"Data\b.dat")));
 
                 int mark = Env.Requests().Count;
@@ -172,6 +178,18 @@ namespace RFLauncher.Tests
                 });
                 Assert.Equal("pw1", Ui.Do(() => l.Control<TextBox>("txtboxPassword").Text));
                 Assert.Equal("1280", r3.ReadValue("RenderState", "ScreenXSize"));
+
+                // A click on the arrow of the open list: Windows deactivates the list first, then the box gets the click.
+                Assert.Null(Ui.Do(() =>
+                {
+                    var box = l.Control<FlatAccountBox>("txtboxUsername");
+                    var arrow = new MouseEventArgs(MouseButtons.Left, 1, box.Width - 5, 5, 0);
+                    Priv.Call(typeof(FlatAccountBox), box, "OnMouseDown", arrow);
+                    Cursor.Position = box.PointToScreen(arrow.Location);
+                    Priv.Call(typeof(Form), Priv.Get<Form>(box, "_drop"), "OnDeactivate", EventArgs.Empty);
+                    Priv.Call(typeof(FlatAccountBox), box, "OnMouseDown", arrow);
+                    return Priv.Get<Form>(box, "_drop");
+                }));
             }
             var store = new AccountStore();
             store.Remove("BOB");
@@ -193,6 +211,7 @@ namespace RFLauncher.Tests
                 });
             }
             Env.Reload();
+            Assert.NotEqual("pw2", Settings.Default.passUser);
             using (var l = new Launcher())
             {
                 l.WaitStatus(NotInstalled);

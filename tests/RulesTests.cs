@@ -100,14 +100,17 @@ namespace RFLauncher.Tests
             const string value = @"a|b;c=d\e\p";
             new INIFile(@".\R3Engine.ini").WriteValue("Setup", "Language", value);
             var store = new AccountStore();
-            // The password is written as it is (only the settings field is escaped), so it holds no '|'.
-            store.AddOrUpdate(" Bob ", @"p;w=\x", "Crimson");
-            store.AddOrUpdate("BOB", @"p;w=\x", "Crimson");
+            store.AddOrUpdate(" Bob ", @"p|w;=\x", "Crimson");
+            store.AddOrUpdate("BOB", @"p|w;=\x", "Crimson");
+            string file = Path.Combine(Env.Game, "accounts.txt");
+            Assert.DoesNotContain("p|w", File.ReadAllText(file));
+            File.AppendAllText(file, "old|plain|Frontier|\n");  // as an older launcher wrote it
 
             var read = new AccountStore();
-            Assert.Equal(new[] { "Bob" }, read.UsernameList());
+            Assert.Equal(new[] { "Bob", "old" }, read.UsernameList());
             AccountStore.Account bob = read.Find("bob");
-            Assert.Equal(@"p;w=\x", bob.Password);
+            Assert.Equal(@"p|w;=\x", bob.Password);
+            Assert.Equal("plain", read.Find("old").Password);
             Assert.Equal("Crimson", bob.Server);
             Assert.Equal(value, bob.Settings["R3|setup.language"]);
 
