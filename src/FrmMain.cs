@@ -48,12 +48,12 @@ namespace RFLauncher
         bool _accountLoadSuppress;       // true while we fill the dropdown programmatically
         volatile bool ready;
         /// <summary>
-        /// True once the server dropdown row is expanded; Timer1_Tick flips it only when an open or
-        /// close animation ends.
+        /// True once the server dropdown row is expanded; ServersTimer_Tick flips it only when an open
+        /// or close animation ends.
         /// </summary>
-        bool IsPanel1Open;
+        bool IsServersOpen;
         /// <summary>
-        /// Same as IsPanel1Open, for the two hidden font rows animated by Timer2_Tick.
+        /// Same as IsServersOpen, for the two hidden font rows animated by FontsTimer_Tick.
         /// </summary>
         bool IsFontsOpen;
         const int DropRowHeight = 26;
@@ -177,7 +177,7 @@ namespace RFLauncher
         /// Hooked up in ApplyTheme rather than in InitializeComponent; the whole header, footer and
         /// frame are painted by DrawChrome.
         /// </summary>
-        private void Form1_Paint(object sender, PaintEventArgs e)
+        private void FrmMain_Paint(object sender, PaintEventArgs e)
         {
             DrawChrome(e.Graphics);
         }
@@ -198,7 +198,7 @@ namespace RFLauncher
             _settings.Activate();
         }
 
-        private void Button1_Click(object sender, EventArgs e)
+        private void BtnClose_Click(object sender, EventArgs e)
         {
             Application.Exit();
         }
@@ -208,7 +208,7 @@ namespace RFLauncher
         /// WM_NCLBUTTONDOWN with HTCAPTION, makes Windows treat the press as a title-bar drag.
         /// Several labels and the progress bar route their MouseDown here too.
         /// </summary>
-        private void Form1_MouseDown(object sender, MouseEventArgs e)
+        private void FrmMain_MouseDown(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left)
             {
@@ -323,7 +323,7 @@ namespace RFLauncher
 
             // Looks for an uninstall entry with exactly the named chat app's display name; the
             // hint is shown only on the first start, because FrmMain_FormClosed clears FirstStart.
-            bool appcheck = IsApplictionInstalled("Discord");
+            bool appcheck = IsApplicationInstalled("Discord");
             bool First = RFLauncher.Properties.Settings.Default.FirstStart;
             if (!appcheck)
             {
@@ -1147,7 +1147,7 @@ namespace RFLauncher
             catch { return -1; }
         }
 
-        public bool IsApplictionInstalled(string p_name)
+        public bool IsApplicationInstalled(string p_name)
         {
             // The three uninstall roots cover per-user installs, machine-wide installs, and 32-bit
             // apps on 64-bit Windows.
@@ -1220,14 +1220,14 @@ namespace RFLauncher
         private void Serverbutton1_MouseClick(object sender, MouseEventArgs e)
         {
             // Starts the one-step expand or collapse animation of the second server row.
-            timer1.Start();
+            serversTimer.Start();
         }
 
         private void Serverbutton2_MouseClick(object sender, MouseEventArgs e)
         {
             // Besides collapsing the row, swapping the names changes serverbutton1's text, and
             // Serverbutton1_TextChanged switches the server.
-            timer1.Start();
+            serversTimer.Start();
 
             if (serverbutton1.Text == "Frontier")
             {
@@ -1246,27 +1246,27 @@ namespace RFLauncher
         /// animation. Closed: 0 + 26 = 26 ≥ 26, so the row is open and the arrow flips. Open: 26 −
         /// 26 = 0, so it closes.
         /// </summary>
-        private void Timer1_Tick(object sender, EventArgs e)
+        private void ServersTimer_Tick(object sender, EventArgs e)
         {
-            if (IsPanel1Open == true)
+            if (IsServersOpen == true)
             {
                 serverbutton2.Height -= 26;
                 if (serverbutton2.Height <= 0)
                 {
                     serverbutton1.Image = (Image)Properties.Resources.Expand_Arrow_20px;
-                    timer1.Stop();
-                    IsPanel1Open = false;
+                    serversTimer.Stop();
+                    IsServersOpen = false;
                 }
             }
 
-            else if (IsPanel1Open == false)
+            else if (IsServersOpen == false)
             {
                 serverbutton2.Height += 26;
                 if (serverbutton2.Height >= 26)
                 {
                     serverbutton1.Image = (Image)Properties.Resources.Collapse_Arrow_20px;
-                    timer1.Stop();
-                    IsPanel1Open = true;
+                    serversTimer.Stop();
+                    IsServersOpen = true;
                 }
             }
         }
@@ -1290,13 +1290,13 @@ namespace RFLauncher
         private void Font1Button_MouseClick(object sender, MouseEventArgs e)
         {
             // Opens or closes the two hidden font rows.
-            timer2.Start();
+            fontsTimer.Start();
         }
         /// <summary>
-        /// Same one-tick animation as Timer1_Tick, applied to both font rows; Font2Button's height
-        /// decides when it ends.
+        /// Same one-tick animation as ServersTimer_Tick, applied to both font rows; Font2Button's
+        /// height decides when it ends.
         /// </summary>
-        private void Timer2_Tick(object sender, EventArgs e)
+        private void FontsTimer_Tick(object sender, EventArgs e)
         {
             if (IsFontsOpen == true)
             {
@@ -1305,7 +1305,7 @@ namespace RFLauncher
                 if (Font2Button.Height <= 0)
                 {
                     Font1Button.Image = (Image)Properties.Resources.Expand_Arrow_20px;
-                    timer2.Stop();
+                    fontsTimer.Stop();
                     IsFontsOpen = false;
                 }
             }
@@ -1317,14 +1317,14 @@ namespace RFLauncher
                 if (Font2Button.Height >= 26)
                 {
                     Font1Button.Image = (Image)Properties.Resources.Collapse_Arrow_20px;
-                    timer2.Stop();
+                    fontsTimer.Stop();
                     IsFontsOpen = true;
                 }
             }
         }
         private void Font2Button_MouseClick(object sender, MouseEventArgs e)
         {
-            timer2.Start();
+            fontsTimer.Start();
             // Copying the row's text into Font1Button fires Font1Button_TextChanged, which refills
             // the rows. The font reaches the game only on the next PLAY.
             Font1Button.Text = Font2Button.Text;
@@ -1332,7 +1332,7 @@ namespace RFLauncher
 
         private void Font3Button_MouseClick(object sender, MouseEventArgs e)
         {
-            timer2.Start();
+            fontsTimer.Start();
             Font1Button.Text = Font3Button.Text;
         }
 
@@ -1377,7 +1377,7 @@ namespace RFLauncher
             DrawThemedTip(e);
         }
         /// <summary>
-        /// Same WM_NCLBUTTONDOWN drag trick as Form1_MouseDown, so the ping label can drag the
+        /// Same WM_NCLBUTTONDOWN drag trick as FrmMain_MouseDown, so the ping label can drag the
         /// window.
         /// </summary>
         private void PingLabel_MouseDown(object sender, MouseEventArgs e)
@@ -1428,9 +1428,9 @@ namespace RFLauncher
         private System.Windows.Forms.Button btnSaveAccount;
         private System.Windows.Forms.TextBox txtboxPassword;
         private System.Windows.Forms.Button btnSettings;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button btnClose;
         public System.Windows.Forms.Button btnStartGame;
-        private System.Windows.Forms.Label label1;
+        private System.Windows.Forms.Label lblAutoSelect;
         private System.Windows.Forms.CheckBox RememberCheckBox;
         private System.Windows.Forms.Label VersionLabel;
         private System.Windows.Forms.Label StatusLabel1;
@@ -1438,13 +1438,13 @@ namespace RFLauncher
         private System.Windows.Forms.Label StatusLabel3;
         public System.Windows.Forms.Label PingLabel;
         public System.Windows.Forms.Button CheckFilesButton;
-        private System.Windows.Forms.Timer timer1;
+        private System.Windows.Forms.Timer serversTimer;
         public System.Windows.Forms.Button serverbutton1;
         public System.Windows.Forms.Button serverbutton2;
         public System.Windows.Forms.Button Font1Button;
         public System.Windows.Forms.Button Font2Button;
         public System.Windows.Forms.Button Font3Button;
-        private System.Windows.Forms.Timer timer2;
+        private System.Windows.Forms.Timer fontsTimer;
         private System.Windows.Forms.ToolTip toolTip1;
         public System.Windows.Forms.Button WebSiteButton;
         private System.Windows.Forms.ToolTip toolTip2;
@@ -1469,8 +1469,8 @@ namespace RFLauncher
             this.txtboxPassword = new System.Windows.Forms.TextBox();
             this.btnStartGame = new System.Windows.Forms.Button();
             this.btnSettings = new System.Windows.Forms.Button();
-            this.button1 = new System.Windows.Forms.Button();
-            this.label1 = new System.Windows.Forms.Label();
+            this.btnClose = new System.Windows.Forms.Button();
+            this.lblAutoSelect = new System.Windows.Forms.Label();
             this.RememberCheckBox = new System.Windows.Forms.CheckBox();
             this.VersionLabel = new System.Windows.Forms.Label();
             this.StatusLabel1 = new System.Windows.Forms.Label();
@@ -1478,11 +1478,11 @@ namespace RFLauncher
             this.StatusLabel3 = new System.Windows.Forms.Label();
             this.PingLabel = new System.Windows.Forms.Label();
             this.CheckFilesButton = new System.Windows.Forms.Button();
-            this.timer1 = new System.Windows.Forms.Timer(this.components);
+            this.serversTimer = new System.Windows.Forms.Timer(this.components);
             this.serverbutton2 = new System.Windows.Forms.Button();
             this.Font2Button = new System.Windows.Forms.Button();
             this.Font3Button = new System.Windows.Forms.Button();
-            this.timer2 = new System.Windows.Forms.Timer(this.components);
+            this.fontsTimer = new System.Windows.Forms.Timer(this.components);
             this.toolTip1 = new System.Windows.Forms.ToolTip(this.components);
 
             this.Font1Button = new System.Windows.Forms.Button();
@@ -1503,7 +1503,7 @@ namespace RFLauncher
             this.lblUsername.Size = new System.Drawing.Size(58, 13);
             this.lblUsername.TabIndex = 0;
             this.lblUsername.Text = "Account";
-            this.lblUsername.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
+            this.lblUsername.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FrmMain_MouseDown);
             // 
             // lblPassword
             // 
@@ -1514,7 +1514,7 @@ namespace RFLauncher
             this.lblPassword.Size = new System.Drawing.Size(56, 13);
             this.lblPassword.TabIndex = 1;
             this.lblPassword.Text = "Password";
-            this.lblPassword.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
+            this.lblPassword.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FrmMain_MouseDown);
             // 
             // btnSaveAccount  (the "+" button)
             // 
@@ -1569,29 +1569,29 @@ namespace RFLauncher
             this.btnSettings.UseVisualStyleBackColor = false;
             this.btnSettings.Click += new System.EventHandler(this.BtnSettings_Click);
             // 
-            // button1
+            // btnClose
             // 
-            this.button1.BackColor = System.Drawing.Color.Red;
-            this.button1.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.button1.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(233)))), ((int)(((byte)(165)))), ((int)(((byte)(68)))));
-            this.button1.Location = new System.Drawing.Point(939, 4);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(32, 26);
-            this.button1.TabIndex = 6;
-            this.button1.Text = "";
-            this.button1.UseVisualStyleBackColor = false;
-            this.button1.Click += new System.EventHandler(this.Button1_Click);
+            this.btnClose.BackColor = System.Drawing.Color.Red;
+            this.btnClose.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.btnClose.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(233)))), ((int)(((byte)(165)))), ((int)(((byte)(68)))));
+            this.btnClose.Location = new System.Drawing.Point(939, 4);
+            this.btnClose.Name = "btnClose";
+            this.btnClose.Size = new System.Drawing.Size(32, 26);
+            this.btnClose.TabIndex = 6;
+            this.btnClose.Text = "";
+            this.btnClose.UseVisualStyleBackColor = false;
+            this.btnClose.Click += new System.EventHandler(this.BtnClose_Click);
             // 
-            // label1
+            // lblAutoSelect
             // 
-            this.label1.AutoSize = true;
-            this.label1.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(233)))), ((int)(((byte)(165)))), ((int)(((byte)(68)))));
-            this.label1.Location = new System.Drawing.Point(432, 46);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(60, 13);
-            this.label1.TabIndex = 7;
-            this.label1.Text = "Auto-select";
-            this.label1.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
+            this.lblAutoSelect.AutoSize = true;
+            this.lblAutoSelect.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(233)))), ((int)(((byte)(165)))), ((int)(((byte)(68)))));
+            this.lblAutoSelect.Location = new System.Drawing.Point(432, 46);
+            this.lblAutoSelect.Name = "lblAutoSelect";
+            this.lblAutoSelect.Size = new System.Drawing.Size(60, 13);
+            this.lblAutoSelect.TabIndex = 7;
+            this.lblAutoSelect.Text = "Auto-select";
+            this.lblAutoSelect.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FrmMain_MouseDown);
             // 
             // RememberCheckBox
             // 
@@ -1617,7 +1617,7 @@ namespace RFLauncher
             this.VersionLabel.Size = new System.Drawing.Size(26, 7);
             this.VersionLabel.TabIndex = 10;
             this.VersionLabel.Text = "0.0.0.0";
-            this.VersionLabel.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
+            this.VersionLabel.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FrmMain_MouseDown);
             // 
             // StatusLabel1
             // 
@@ -1630,7 +1630,7 @@ namespace RFLauncher
             this.StatusLabel1.TabIndex = 11;
             this.StatusLabel1.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.StatusLabel1.Visible = false;
-            this.StatusLabel1.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
+            this.StatusLabel1.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FrmMain_MouseDown);
             // 
             // StatusLabel2
             // 
@@ -1643,7 +1643,7 @@ namespace RFLauncher
             this.StatusLabel2.TabIndex = 16;
             this.StatusLabel2.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             this.StatusLabel2.Visible = false;
-            this.StatusLabel2.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
+            this.StatusLabel2.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FrmMain_MouseDown);
             // 
             // StatusLabel3
             // 
@@ -1656,7 +1656,7 @@ namespace RFLauncher
             this.StatusLabel3.TabIndex = 17;
             this.StatusLabel3.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.StatusLabel3.Visible = false;
-            this.StatusLabel3.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
+            this.StatusLabel3.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FrmMain_MouseDown);
             // 
             // PingLabel
             // 
@@ -1683,10 +1683,10 @@ namespace RFLauncher
             this.CheckFilesButton.UseVisualStyleBackColor = false;
             this.CheckFilesButton.Click += new System.EventHandler(this.CheckFilesButton_Click);
             // 
-            // timer1
+            // serversTimer
             // 
-            this.timer1.Interval = 1;
-            this.timer1.Tick += new System.EventHandler(this.Timer1_Tick);
+            this.serversTimer.Interval = 1;
+            this.serversTimer.Tick += new System.EventHandler(this.ServersTimer_Tick);
             // 
             // serverbutton2
             // 
@@ -1735,10 +1735,10 @@ namespace RFLauncher
             this.Font3Button.UseVisualStyleBackColor = false;
             this.Font3Button.MouseClick += new System.Windows.Forms.MouseEventHandler(this.Font3Button_MouseClick);
             // 
-            // timer2
+            // fontsTimer
             // 
-            this.timer2.Interval = 1;
-            this.timer2.Tick += new System.EventHandler(this.Timer2_Tick);
+            this.fontsTimer.Interval = 1;
+            this.fontsTimer.Tick += new System.EventHandler(this.FontsTimer_Tick);
             // 
             // toolTip1
             // 
@@ -1828,7 +1828,7 @@ namespace RFLauncher
             this.progressBarEx1.RoundedCorners = false;
             this.progressBarEx1.Size = new System.Drawing.Size(784, 20);
             this.progressBarEx1.Visible = false;
-            this.progressBarEx1.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
+            this.progressBarEx1.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FrmMain_MouseDown);
             // 
             // lblTitle
             // 
@@ -1874,8 +1874,8 @@ namespace RFLauncher
             this.Controls.Add(this.progressBarEx1);
             this.Controls.Add(this.VersionLabel);
             this.Controls.Add(this.RememberCheckBox);
-            this.Controls.Add(this.label1);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.lblAutoSelect);
+            this.Controls.Add(this.btnClose);
             this.Controls.Add(this.btnStartGame);
             this.Controls.Add(this.btnSettings);
             this.Controls.Add(this.txtboxPassword);
@@ -1890,7 +1890,7 @@ namespace RFLauncher
             this.Text = "PelbeTor";
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.FrmMain_FormClosed);
             this.Load += new System.EventHandler(this.FrmMain_Load);
-            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
+            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FrmMain_MouseDown);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
@@ -2839,7 +2839,7 @@ namespace RFLauncher
         {
             DoubleBuffered = true;
             BackColor = Theme.Bg;
-            Paint += Form1_Paint;
+            Paint += FrmMain_Paint;
 
             foreach (Button b in new[] { btnSaveAccount, btnSettings, CheckFilesButton,
                                          WebSiteButton, serverbutton1, serverbutton2,
@@ -2860,7 +2860,7 @@ namespace RFLauncher
             btnSaveAccount.ForeColor = Theme.Accent;
 
             // title-bar close/minimise: borderless buttons with hand-drawn glyphs
-            foreach (Button b in new[] { btnMinimise, button1 })
+            foreach (Button b in new[] { btnMinimise, btnClose })
             {
                 b.FlatStyle = FlatStyle.Flat;
                 b.UseVisualStyleBackColor = false;
@@ -2875,14 +2875,14 @@ namespace RFLauncher
                 Button lb = b; // own copy for the lambda to close over
                 // On hover the close glyph turns white and the minimise glyph takes the normal
                 // text colour; leaving dims both again.
-                b.MouseEnter += (s, e) => lb.ForeColor = (lb == button1 ? Color.White : Theme.Text);
+                b.MouseEnter += (s, e) => lb.ForeColor = (lb == btnClose ? Color.White : Theme.Text);
                 b.MouseLeave += (s, e) => lb.ForeColor = Theme.TextDim;
             }
             toolTip2.SetToolTip(btnMinimise, "Minimise");
-            toolTip2.SetToolTip(button1, "Close");
-            button1.FlatAppearance.MouseOverBackColor = Theme.Danger;
+            toolTip2.SetToolTip(btnClose, "Close");
+            btnClose.FlatAppearance.MouseOverBackColor = Theme.Danger;
             // Close gets its own danger colours for hover and press.
-            button1.FlatAppearance.MouseDownBackColor = Color.FromArgb(150, 32, 20);
+            btnClose.FlatAppearance.MouseDownBackColor = Color.FromArgb(150, 32, 20);
 
             btnStartGame.FlatStyle = FlatStyle.Flat;
             btnStartGame.UseVisualStyleBackColor = false; // required or BackColor doesn't apply
@@ -2894,7 +2894,7 @@ namespace RFLauncher
             btnStartGame.EnabledChanged += (s, e) => StylePlay();
             StylePlay();
 
-            foreach (Label l in new[] { lblUsername, lblPassword, label1 })
+            foreach (Label l in new[] { lblUsername, lblPassword, lblAutoSelect })
             {
                 l.BackColor = Color.Transparent;
                 l.ForeColor = Theme.TextDim;
@@ -2940,7 +2940,7 @@ namespace RFLauncher
             progressBarEx1.Font = Theme.UiSmall;
 
             // Let the header bar drag the title-less window, not just classic drag events
-            lblTitle.MouseDown += Form1_MouseDown;
+            lblTitle.MouseDown += FrmMain_MouseDown;
         }
 
         // Flat account picker next to the Account label: saved accounts in its list, or a new name typed in.
@@ -2984,7 +2984,7 @@ namespace RFLauncher
             using (Pen p = new Pen(b.ForeColor, 1.4f))
             {
                 p.StartCap = p.EndCap = System.Drawing.Drawing2D.LineCap.Round;
-                if (b == button1)
+                if (b == btnClose)
                 {
                     g.DrawLine(p, cx - r, cy - r, cx + r, cy + r);
                     g.DrawLine(p, cx - r, cy + r, cx + r, cy - r);
