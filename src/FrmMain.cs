@@ -1250,7 +1250,7 @@ namespace RFLauncher
         {
             if (IsServersOpen == true)
             {
-                serverbutton2.Height -= 26;
+                serverbutton2.Height -= DropRowHeight;
                 if (serverbutton2.Height <= 0)
                 {
                     serverbutton1.Image = (Image)Properties.Resources.Expand_Arrow_20px;
@@ -1261,8 +1261,8 @@ namespace RFLauncher
 
             else if (IsServersOpen == false)
             {
-                serverbutton2.Height += 26;
-                if (serverbutton2.Height >= 26)
+                serverbutton2.Height += DropRowHeight;
+                if (serverbutton2.Height >= DropRowHeight)
                 {
                     serverbutton1.Image = (Image)Properties.Resources.Collapse_Arrow_20px;
                     serversTimer.Stop();
@@ -1300,8 +1300,8 @@ namespace RFLauncher
         {
             if (IsFontsOpen == true)
             {
-                Font2Button.Height -= 26;
-                Font3Button.Height -= 26;
+                Font2Button.Height -= DropRowHeight;
+                Font3Button.Height -= DropRowHeight;
                 if (Font2Button.Height <= 0)
                 {
                     Font1Button.Image = (Image)Properties.Resources.Expand_Arrow_20px;
@@ -1312,9 +1312,9 @@ namespace RFLauncher
 
             else if (IsFontsOpen == false)
             {
-                Font2Button.Height += 26;
-                Font3Button.Height += 26;
-                if (Font2Button.Height >= 26)
+                Font2Button.Height += DropRowHeight;
+                Font3Button.Height += DropRowHeight;
+                if (Font2Button.Height >= DropRowHeight)
                 {
                     Font1Button.Image = (Image)Properties.Resources.Collapse_Arrow_20px;
                     fontsTimer.Stop();
@@ -2713,7 +2713,7 @@ namespace RFLauncher
         {
             webView = new WebView2
             {
-                Location = new Point(3, 74),
+                Location = new Point(3, Theme.BrowserTop),
                 Size = new Size(969, 342),
                 DefaultBackgroundColor = Theme.Bg
             };
@@ -2802,7 +2802,7 @@ namespace RFLauncher
             _webMissing = new LinkLabel
             {
                 Text = text,
-                Location = new Point(3, 74),
+                Location = new Point(3, Theme.BrowserTop),
                 Size = new Size(969, 342),
                 TextAlign = ContentAlignment.MiddleCenter,
                 BackColor = Theme.Bg,
@@ -3019,12 +3019,12 @@ namespace RFLauncher
             // header and footer bands
             using (SolidBrush bg = new SolidBrush(Theme.Header))
             {
-                g.FillRectangle(bg, 0, 0, w, 72);       // header
-                g.FillRectangle(bg, 0, 416, w, h - 416); // footer
+                g.FillRectangle(bg, 0, 0, w, Theme.HeaderHeight); // header
+                g.FillRectangle(bg, 0, Theme.FooterTop, w, h - Theme.FooterTop); // footer
             }
 
-            using (Pen border = new Pen(Theme.Divider)) g.DrawLine(border, 10, 34, w - 11, 34);
-            using (Pen border = new Pen(Theme.Border)) { g.DrawLine(border, 0, 72, w, 72); g.DrawLine(border, 0, 416, w, 416); }
+            using (Pen border = new Pen(Theme.Divider)) g.DrawLine(border, 10, Theme.TitleRow, w - 11, Theme.TitleRow);
+            using (Pen border = new Pen(Theme.Border)) { g.DrawLine(border, 0, Theme.HeaderHeight, w, Theme.HeaderHeight); g.DrawLine(border, 0, Theme.FooterTop, w, Theme.FooterTop); }
             using (Pen accent = new Pen(Theme.Accent, 2f)) g.DrawLine(accent, lblTitle.Left + 2, 32, lblTitle.Left + 34, 32);
 
             Rectangle t = PasswordBox;
