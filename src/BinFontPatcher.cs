@@ -8,15 +8,7 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Net.Http;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 namespace RFLauncher
 {
     public static class BinFontPatcher

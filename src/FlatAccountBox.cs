@@ -240,8 +240,7 @@ namespace RFLauncher
                 // At most 15 rows are shown. 3 items give a 62-pixel-high popup, and 40 items give
                 // 15 rows and 302 pixels. The extra 2 pixels are for the border.
                 _visible = Math.Min(items.Count, MaxVisibleRows);
-                int rows = _visible;
-                int h = rows * RowH + 2;
+                int h = _visible * RowH + 2;
                 ClientSize = new Size(width, h);
                 SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             }

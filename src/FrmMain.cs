@@ -27,7 +27,6 @@ using System.Threading.Tasks;
 using System.Text;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
-using System.Net.NetworkInformation;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
@@ -408,10 +407,10 @@ namespace RFLauncher
                 // Shows the entry assembly's four-part version, for example 2.1.0.3.
                 VersionLabel.Text = localVersion.ToString();
                 string remote;
-                using (WebClient _webClient = new WebClient())
+                using (WebClient webClient = new WebClient())
                 {
                     // Download version.txt asynchronously
-                    remote = (await _webClient.DownloadStringTaskAsync(remoteVersionURL)).Trim();
+                    remote = (await webClient.DownloadStringTaskAsync(remoteVersionURL)).Trim();
                 }
                 // If version.txt has multiple lines just take the first. Otherwise Version's parser will get it wrong and tell us an update is needed every launch.
                 Version remoteVersion = new Version(Regex.Split(remote, @"\s+")[0]);
@@ -907,8 +906,8 @@ namespace RFLauncher
         /// </summary>
         private void Patch_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-                double bytesIn = double.Parse(e.BytesReceived.ToString());
-                double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+                double bytesIn = e.BytesReceived;
+                double totalBytes = e.TotalBytesToReceive;
                 double percentage = bytesIn / totalBytes * 100;
                 // Without a length the total is -1, so the share is clamped like the binary's.
                 progressBarEx1.Value = Math.Max(0, Math.Min(100, (int)percentage));
@@ -1136,7 +1135,7 @@ namespace RFLauncher
             {
                 using (TcpClient c = new TcpClient())
                 {
-                    System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+                    Stopwatch sw = Stopwatch.StartNew();
                     IAsyncResult ar = c.BeginConnect(host, port, null, null);
                     if (!ar.AsyncWaitHandle.WaitOne(timeoutMs)) return -1;
                     c.EndConnect(ar);
@@ -1253,7 +1252,7 @@ namespace RFLauncher
                 serverbutton2.Height -= DropRowHeight;
                 if (serverbutton2.Height <= 0)
                 {
-                    serverbutton1.Image = (Image)Properties.Resources.Expand_Arrow_20px;
+                    serverbutton1.Image = Properties.Resources.Expand_Arrow_20px;
                     serversTimer.Stop();
                     IsServersOpen = false;
                 }
@@ -1264,7 +1263,7 @@ namespace RFLauncher
                 serverbutton2.Height += DropRowHeight;
                 if (serverbutton2.Height >= DropRowHeight)
                 {
-                    serverbutton1.Image = (Image)Properties.Resources.Collapse_Arrow_20px;
+                    serverbutton1.Image = Properties.Resources.Collapse_Arrow_20px;
                     serversTimer.Stop();
                     IsServersOpen = true;
                 }
@@ -1304,7 +1303,7 @@ namespace RFLauncher
                 Font3Button.Height -= DropRowHeight;
                 if (Font2Button.Height <= 0)
                 {
-                    Font1Button.Image = (Image)Properties.Resources.Expand_Arrow_20px;
+                    Font1Button.Image = Properties.Resources.Expand_Arrow_20px;
                     fontsTimer.Stop();
                     IsFontsOpen = false;
                 }
@@ -1316,7 +1315,7 @@ namespace RFLauncher
                 Font3Button.Height += DropRowHeight;
                 if (Font2Button.Height >= DropRowHeight)
                 {
-                    Font1Button.Image = (Image)Properties.Resources.Collapse_Arrow_20px;
+                    Font1Button.Image = Properties.Resources.Collapse_Arrow_20px;
                     fontsTimer.Stop();
                     IsFontsOpen = true;
                 }
@@ -1757,7 +1756,7 @@ namespace RFLauncher
             this.Font1Button.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
             this.Font1Button.Font = new System.Drawing.Font("Arial", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.Font1Button.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(233)))), ((int)(((byte)(165)))), ((int)(((byte)(68)))));
-            this.Font1Button.Image = (System.Drawing.Image)Properties.Resources.Expand_Arrow_20px;
+            this.Font1Button.Image = Properties.Resources.Expand_Arrow_20px;
             this.Font1Button.ImageAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.Font1Button.Location = new System.Drawing.Point(508, 40);
             this.Font1Button.Name = "Font1Button";
@@ -1775,7 +1774,7 @@ namespace RFLauncher
             this.serverbutton1.BackgroundImageLayout = System.Windows.Forms.ImageLayout.None;
             this.serverbutton1.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
             this.serverbutton1.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(0)))), ((int)(((byte)(233)))), ((int)(((byte)(165)))), ((int)(((byte)(68)))));
-            this.serverbutton1.Image = (System.Drawing.Image)Properties.Resources.Expand_Arrow_20px;
+            this.serverbutton1.Image = Properties.Resources.Expand_Arrow_20px;
             this.serverbutton1.ImageAlign = System.Drawing.ContentAlignment.MiddleRight;
             this.serverbutton1.Location = new System.Drawing.Point(638, 40);
             this.serverbutton1.Name = "serverbutton1";
@@ -1949,7 +1948,7 @@ namespace RFLauncher
             if (jobs.Count == 0) { DownloadsFinished(); return; }
 
             // Windows locks RF_Online.bin while the game is running, so refuse before downloading anything that cannot be installed.
-            if (jobs.Any(j => j.Target.EndsWith("RF_Online.bin", System.StringComparison.OrdinalIgnoreCase)))
+            if (jobs.Any(j => j.Target.EndsWith("RF_Online.bin", StringComparison.OrdinalIgnoreCase)))
             {
                 // The launcher exits entirely instead of leaving a partly updated client.
                 if (GameRunningHere())
@@ -2186,10 +2185,9 @@ namespace RFLauncher
                     // The slot is awaited before Task.Run, so at most 32 tasks exist at a time
                     // instead of one per file.
                     await gate.WaitAsync();
-                    T it = item;
                     tasks.Add(Task.Run(() =>
                     {
-                        try { work(it); }
+                        try { work(item); }
                         finally
                         {
                             // The release happens in finally, so an exception in work still frees
@@ -2872,11 +2870,10 @@ namespace RFLauncher
                 b.FlatAppearance.MouseDownBackColor = Theme.Pressed;
                 b.TabStop = false;
                 b.Paint += TitleButton_Paint;
-                Button lb = b; // own copy for the lambda to close over
                 // On hover the close glyph turns white and the minimise glyph takes the normal
                 // text colour; leaving dims both again.
-                b.MouseEnter += (s, e) => lb.ForeColor = (lb == btnClose ? Color.White : Theme.Text);
-                b.MouseLeave += (s, e) => lb.ForeColor = Theme.TextDim;
+                b.MouseEnter += (s, e) => b.ForeColor = (b == btnClose ? Color.White : Theme.Text);
+                b.MouseLeave += (s, e) => b.ForeColor = Theme.TextDim;
             }
             toolTip2.SetToolTip(btnMinimise, "Minimise");
             toolTip2.SetToolTip(btnClose, "Close");

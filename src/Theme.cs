@@ -1,6 +1,4 @@
 using System.Drawing;
-using Microsoft.Win32;
-using System.Windows.Forms;
 
 namespace RFLauncher {
     /// <summary>
