@@ -39,7 +39,7 @@ namespace RFLauncher
             // check it for null.
             _edit = new TextBox {
                 BorderStyle = BorderStyle.None,
-                BackColor = Black,
+                BackColor = FieldColor,
                 ForeColor = Theme.Text,
                 Location = new Point(3, 3)
             };
@@ -56,8 +56,8 @@ namespace RFLauncher
             // Painting is done entirely in OnPaint, double-buffered, and repeated on every resize.
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
                      ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = Black;
-            ForeColor = Gold;
+            BackColor = FieldColor;
+            ForeColor = TextColor;
             Controls.Add(_edit);
             Size = new Size(85, 21);
             LayoutChildren();
@@ -69,9 +69,9 @@ namespace RFLauncher
         /// </summary>
         private const int ArrowW = 17;
 
-        static readonly Color Gold = Theme.Text;
-        static readonly Color GoldSolid = Theme.Accent;
-        static readonly Color Black = Theme.Field;
+        static readonly Color TextColor = Theme.Text;
+        static readonly Color FocusColor = Theme.Accent;
+        static readonly Color FieldColor = Theme.Field;
 
         // Box text
         public override string Text { get { return _edit == null ? base.Text : _edit.Text; } set { if (_edit != null) _edit.Text = value; else base.Text = value; } }
@@ -109,11 +109,11 @@ namespace RFLauncher
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            g.Clear(Black);
+            g.Clear(FieldColor);
             // outline -- accent colour when focused
             var rc = new Rectangle(0, 0, Width - 1, Height - 1);
             // The border uses the accent colour while the inner TextBox has focus.
-            using (var pen = new Pen(_edit != null && _edit.Focused ? GoldSolid : Theme.Border))
+            using (var pen = new Pen(_edit != null && _edit.Focused ? FocusColor : Theme.Border))
                 g.DrawRectangle(pen, rc);
             // down-arrow separator + glyph (right side)
             int arrowX = Width - ArrowW;
