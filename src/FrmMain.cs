@@ -43,7 +43,7 @@ namespace RFLauncher
     {
 
 
-        AccountStore _accounts;          // master account list (AppData\Roaming\LorveVo\Accounts.dat)
+        AccountStore _accounts;          // saved logins (accounts.txt beside the launcher)
         bool _accountLoadSuppress;       // true while we fill the dropdown programmatically
         volatile bool ready;
         /// <summary>
@@ -353,19 +353,19 @@ namespace RFLauncher
 
             RememberCheckBox.Checked = RFLauncher.Properties.Settings.Default.CheckBox;
             // If the saved name differs from the button's current text, Serverbutton1_TextChanged
-            // fires here and already reloads the news page and starts a patch check; CheckState is
-            // then overwritten from settings two lines down.
+            // fires here and already reloads the news page and starts a patch check;
+            // FrontierSelected is then overwritten from settings two lines down.
             serverbutton1.Text = RFLauncher.Properties.Settings.Default.serverbutton1;
             serverbutton2.Text = RFLauncher.Properties.Settings.Default.serverbutton2;
 
-            // CheckState picks the update root, the ping port and the patch list, so it has to be
-            // restored before StartPing and the update checks.
-            CheckState = RFLauncher.Properties.Settings.Default.CheckState;
+            // FrontierSelected picks the update root, the ping port and the patch list, so it has to
+            // be restored before StartPing and the update checks.
+            FrontierSelected = RFLauncher.Properties.Settings.Default.CheckState;
             _routeLoadSuppress = true;
             chkAsiaRoute.Checked = Properties.Settings.Default.AsiaGate;
             _routeLoadSuppress = false;
             // Runs after both the server and the route are restored, because the host comes from
-            // the checkbox and the port from CheckState.
+            // the checkbox and the port from FrontierSelected.
             StartPing();
 
             // Show the font that is actually in the game's .bin, so the launcher and the game always agree.
@@ -482,8 +482,8 @@ namespace RFLauncher
                 string startupPath = Application.StartupPath;
                 string binPath = Path.Combine(startupPath, "RF_Online.bin"); // the launcher always talks to RF_Online.bin, never RF_Online.exe
                 string selectedFont = Font1Button.Text;
-                // The Frontier or Crimson update root, chosen by CheckState.
-                string baseUrl = UpdateBaseUrl(CheckState);
+                // The Frontier or Crimson update root, chosen by FrontierSelected.
+                string baseUrl = UpdateBaseUrl(FrontierSelected);
 
                 // 1. What does the server say RF_Online.bin should be? One cheap text file.
                 string hashPath = Path.Combine(startupPath, "Update", "BinHash.txt");
@@ -741,7 +741,7 @@ namespace RFLauncher
         private static readonly string UpdateRootCrimson = Properties.Settings.Default.GameSiteUrl + "clientupdates2/Update/";
 
         /// <summary>
-        /// CheckState true (Frontier) maps to the first root, false (Crimson) to the second.
+        /// FrontierSelected true (Frontier) maps to the first root, false (Crimson) to the second.
         /// </summary>
         private static string UpdateBaseUrl(bool frontier)
         {
@@ -772,7 +772,7 @@ namespace RFLauncher
                 sw.Restart();
                 // Asynchronous download on the shared WebClient; a synchronous failure, such as a
                 // bad URI, is caught below.
-                patch.DownloadFileAsync(new Uri(UpdateBaseUrl(CheckState) + "Files.txt"), Path.Combine(Application.StartupPath, "Update", "Files.txt"));
+                patch.DownloadFileAsync(new Uri(UpdateBaseUrl(FrontierSelected) + "Files.txt"), Path.Combine(Application.StartupPath, "Update", "Files.txt"));
             }
             catch (Exception)
             {
@@ -826,7 +826,7 @@ namespace RFLauncher
             try
             {
                 string startupPath = Application.StartupPath;
-                string baseUrl = UpdateBaseUrl(CheckState);
+                string baseUrl = UpdateBaseUrl(FrontierSelected);
 
                 var entries = new List<FileCheckEntry>();
                 string[] lines = File.ReadAllLines(Path.Combine(startupPath, "Update", "Files.txt"));
@@ -913,7 +913,7 @@ namespace RFLauncher
                 progressBarEx1.Value = Math.Max(0, Math.Min(100, (int)percentage));
         }
 
-        // Fill the dropdown from Accounts.dat without firing SelectedIndexChanged
+        // Fill the dropdown from accounts.txt without firing SelectedIndexChanged
         // while we're doing it (SelectedIndexChanged loads the picked account).
         void RefreshAccountList()
         {
@@ -1034,7 +1034,7 @@ namespace RFLauncher
             RFLauncher.Properties.Settings.Default.FontButton1 = Font1Button.Text;
             RFLauncher.Properties.Settings.Default.FontButton2 = Font2Button.Text;
             RFLauncher.Properties.Settings.Default.FontButton3 = Font3Button.Text;
-            RFLauncher.Properties.Settings.Default.CheckState = CheckState;
+            RFLauncher.Properties.Settings.Default.CheckState = FrontierSelected;
             Properties.Settings.Default.Save();
             try
             {
@@ -1098,10 +1098,10 @@ namespace RFLauncher
         {
             // This call's sequence number; a later StartPing makes this probe's result stale.
             int seq = ++_pingSeq;
-            // The checkbox picks the direct or relay host and CheckState picks the port of the
-            // selected server; both are read on the UI thread before the probe thread starts.
+            // The checkbox picks the direct or relay host and FrontierSelected picks the port of
+            // the selected server; both are read on the UI thread before the probe thread starts.
             string host = chkAsiaRoute.Checked ? Properties.Settings.Default.AsiaRouteHost : Properties.Settings.Default.DirectRouteHost;
-            int port = CheckState ? 10001 : 10002;
+            int port = FrontierSelected ? 10001 : 10002;
             PingLabel.Text = "Ping ...";
             new Thread(delegate()
             {
@@ -1271,7 +1271,7 @@ namespace RFLauncher
         }
 
         /// <summary>
-        /// Only the two known names switch the server. CheckState becomes true for Frontier.
+        /// Only the two known names switch the server. FrontierSelected becomes true for Frontier.
         /// RequestPatchList does nothing while a download batch or verify runs, so a switch then
         /// reloads only the page.
         /// </summary>
@@ -1279,7 +1279,7 @@ namespace RFLauncher
         {
             if (serverbutton1.Text == "Crimson" || serverbutton1.Text == "Frontier")
             {
-                CheckState = (serverbutton1.Text == "Frontier");
+                FrontierSelected = (serverbutton1.Text == "Frontier");
                 // The news panel follows the server, so changing server here is what reloads it.
                 LoadPage(LauncherPageUrl(serverbutton1.Text));
                 RequestPatchList();
@@ -2825,7 +2825,7 @@ namespace RFLauncher
         // --- window chrome ---------------------------------------------------------------
 
         // True when Frontier is the selected server, false for Crimson.
-        public static bool CheckState = false;
+        public static bool FrontierSelected = false;
 
         static readonly Color _borderColor = ColorTranslator.FromHtml("#E9A544");
 

@@ -96,7 +96,7 @@ namespace RFLauncher.Tests
                 WaitPatchCheck(l, "clientupdates2", mark);
                 Assert.Equal(new[] { "/clientupdates2/Update/Data/Map/a.dat.zip", "/clientupdates2/Update/readme.txt.zip" }, ZipsSince(mark));
                 Assert.Equal(Env.List(@"clientupdates2\Update")[@"Data\Map\a.dat"], Env.Md5(Env.GamePath(@"Data\Map\a.dat")));
-                Assert.False(FrmMain.CheckState);
+                Assert.False(FrmMain.FrontierSelected);
             }
         }
 
