@@ -37,13 +37,13 @@ namespace RFLauncher {
                 splash.FormBorderStyle = FormBorderStyle.None;
                 splash.StartPosition = FormStartPosition.CenterScreen;
                 splash.Size = new Size(360, 70);
-                splash.BackColor = Color.FromArgb(22, 26, 32);
+                splash.BackColor = Theme.Header;
                 splash.ShowInTaskbar = true;
                 splash.Text = "Skyhold Online";
                 Label label = new Label();
                 label.Dock = DockStyle.Fill;
                 label.TextAlign = ContentAlignment.MiddleCenter;
-                label.ForeColor = Color.FromArgb(226, 230, 235);
+                label.ForeColor = Theme.Text;
                 label.Font = new Font("Segoe UI", 10f);
                 label.Text = "Updating launcher components...";
                 splash.Controls.Add(label);
