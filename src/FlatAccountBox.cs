@@ -39,7 +39,7 @@ namespace RFLauncher
             // check it for null.
             _edit = new TextBox {
                 BorderStyle = BorderStyle.None,
-                BackColor = FieldColor,
+                BackColor = Theme.Field,
                 ForeColor = Theme.Text,
                 Location = new Point(3, 3)
             };
@@ -56,8 +56,8 @@ namespace RFLauncher
             // Painting is done entirely in OnPaint, double-buffered, and repeated on every resize.
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
                      ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = FieldColor;
-            ForeColor = TextColor;
+            BackColor = Theme.Field;
+            ForeColor = Theme.Text;
             Controls.Add(_edit);
             Size = new Size(85, 21);
             LayoutChildren();
@@ -69,9 +69,6 @@ namespace RFLauncher
         /// </summary>
         private const int ArrowW = 17;
 
-        static readonly Color TextColor = Theme.Text;
-        static readonly Color FocusColor = Theme.Accent;
-        static readonly Color FieldColor = Theme.Field;
 
         // Box text
         public override string Text { get { return _edit == null ? base.Text : _edit.Text; } set { if (_edit != null) _edit.Text = value; else base.Text = value; } }
@@ -109,11 +106,11 @@ namespace RFLauncher
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            g.Clear(FieldColor);
+            g.Clear(Theme.Field);
             // outline -- accent colour when focused
             var rc = new Rectangle(0, 0, Width - 1, Height - 1);
             // The border uses the accent colour while the inner TextBox has focus.
-            using (var pen = new Pen(_edit != null && _edit.Focused ? FocusColor : Theme.Border))
+            using (var pen = new Pen(_edit != null && _edit.Focused ? Theme.Accent : Theme.Border))
                 g.DrawRectangle(pen, rc);
             // down-arrow separator + glyph (right side)
             int arrowX = Width - ArrowW;
